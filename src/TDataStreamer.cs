@@ -57,6 +57,8 @@ namespace mcast
         private ushort mSerialNum;
         //Опиание трансфера 
         private string mDescription; 
+        //Description PDU, built once in the constructor so a bad description throws there
+        private byte[] mDescPDU;
         //Имя файла трансфера 
         private string mFileName;
         //object full path mFi.FullName
@@ -110,6 +112,7 @@ namespace mcast
             mDataRate = dataRate;
             mSerialNum = serialNum;
             mDescription = description;
+            mDescPDU = new TStreamerDPU_Desc(mSerialNum, mDescription).CreatePDUBuff();
             //////////////////////////
             
             if (mDataRate > 1000000)
@@ -126,7 +129,7 @@ namespace mcast
             // параметры потока
             mFileName = fileName;
             // The fake scheme only lets Uri split "address:port"; with no port given Port comes
-            // back as -1 and NetInit then fails.
+            // back as -1, so NetInit fails and IsNetOK is false.
             Uri newUri = new Uri("fake://" + remoteEndpoint);      
             mRemoteIP = IPAddress.Parse(newUri.Host);
             mRemotePort = newUri.Port;
@@ -159,8 +162,7 @@ namespace mcast
             ////////////////////
             lock (mLockDataAccess)
             {
-                // A failed setup leaves the socket null but the thread still starts, so sending
-                // then throws on that thread.
+                // On a failed setup the thread still starts, but it sends nothing and ends.
                 mIsNetOK = NetInit();
             }
             ////////////////////
@@ -182,7 +184,8 @@ namespace mcast
             while (mThread.IsAlive)
             {
             }
-            mSendSocket.Close();
+            if (mSendSocket != null)
+                mSendSocket.Close();
         }
 
         public UInt32 STAT_FileCompleted
@@ -309,6 +312,9 @@ namespace mcast
             // Starts true so the first step runs the pass reset.
             bool doRelAfterCompleet = true;
 
+            if (!IsNetOK)
+                return;
+
             while (true)
             {
             
@@ -375,13 +381,13 @@ namespace mcast
                 
                     
                 //////////////////
-                while (BURST > 0 && burstPacketCount <= ccMaxMeasurePacketBurst && burstTotal <= ccMaxMeasureDataSzie)
+                while (BURST > 0 && burstPacketCount <= ccMaxMeasurePacketBurst && burstTotal <= ccMaxMeasureDataSzie && !doRelAfterCompleet)
                 {
                     //Конвертация дочитанного файла в Payload для UDP пакета
                     byte[] buff = new byte[ccDefaultPacketSize];
                     actailRead = mFileStream.Read(buff, 0, Convert.ToInt32(ccDefaultPacketSize));
-                    // A short read marks the final chunk; the pass resets on the next step even if
-                    // that chunk was sent in mid-burst.
+                    // A short read marks the final chunk: it ends the burst, and the pass resets on
+                    // the next step.
                     if (actailRead != ccDefaultPacketSize)
                     {                        
                         //this meand complete
@@ -393,7 +399,7 @@ namespace mcast
                         }
                     }
 
-                    TStreamerDPU_Payload payload = new TStreamerDPU_Payload(buff, (ushort)mTotalPacketCount, currPacketNumLoc, 0, currOffsetLoc, mTotalSize);
+                    TStreamerDPU_Payload payload = new TStreamerDPU_Payload(buff, (ushort)mTotalPacketCount, currPacketNumLoc, mSerialNum, currOffsetLoc, mTotalSize);
                     mSendSocket.SendTo(payload.CreatePDUBuff(), mRemoteEndpoint);
 
                     // Only correct while a chunk stays under 65536 bytes.
@@ -422,8 +428,7 @@ namespace mcast
                 if (STAT_PktSent % 10 == 0)
                 {
                     // Надо отправить описание
-                    TStreamerDPU_Desc desc = new TStreamerDPU_Desc(mSerialNum,mDescription);
-                    mSendSocket.SendTo(desc.CreatePDUBuff(), mRemoteEndpoint);
+                    mSendSocket.SendTo(mDescPDU, mRemoteEndpoint);
                     lock (mLockDataAccess)
                     {
                         mSTAT_PktSent++;

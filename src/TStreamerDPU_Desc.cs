@@ -20,7 +20,8 @@ namespace mcast
 
         /// <summary>
         /// Convert.ToByte throws OverflowException if the description is longer than 255 characters
-        /// or holds a character above 255, so such text stops the send thread.
+        /// or holds a character above 255; TDataStreamer calls this in its constructor, so such
+        /// text is rejected there.
         /// </summary>
         public byte[] CreatePDUBuff()
         {

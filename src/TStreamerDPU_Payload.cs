@@ -7,7 +7,7 @@ using System.IO;
 namespace mcast
 {
     /// <summary>
-    /// Data packet: a 14-byte header (version, type, serial, packet number, packet count, offset,
+    /// Data packet: a 16-byte header (version, type, serial, packet number, packet count, offset,
     /// total size), all multi-byte fields big-endian, followed by the raw file bytes.
     /// </summary>
     public class TStreamerDPU_Payload
@@ -28,8 +28,8 @@ namespace mcast
         }
 
         /// <summary>
-        /// Builds a new buffer on each call; the header is always 14 bytes, so a full 1360-byte
-        /// chunk gives a 1374-byte datagram.
+        /// Builds a new buffer on each call; the header is always 16 bytes, so a full 1360-byte
+        /// chunk gives a 1376-byte datagram.
         /// </summary>
         public byte[] CreatePDUBuff()
         {
@@ -43,7 +43,7 @@ namespace mcast
             outStream.WriteByte((byte)16);
             //номер трансфера(сквозной номер файла)
             outStream.WriteByte(System.Convert.ToByte((mSerialNum >> 8) & 0xFF));
-            // Serial number is written high byte first; the caller currently passes 0 here.
+            // Serial number is written high byte first.
             outStream.WriteByte(System.Convert.ToByte(mSerialNum & 0xFF));
             //порядк.номер части файла
             outStream.WriteByte(System.Convert.ToByte((mCurrPacketNum >> 8) & 0xFF));
