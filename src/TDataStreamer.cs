@@ -149,15 +149,18 @@ namespace mcast
             //Проверки входных парамтеров и чтение загружаемого файла          
             //Размер файла не должен превышать 4Гбайт
             if ((mFi.Length > 0xFFFFFFFF))
+            {
+                mFileStream.Close();
                 throw new Exception("File size if too big");
+            }
             mTotalSize = Convert.ToUInt32((uint)mFi.Length);
 
             //Расчитаем колилчество пакетов для передачи файла  
             mTotalPacketCount = Convert.ToUInt32(mTotalSize / ccDefaultPacketSize);
             // The counter is the index of the last packet, not a count: 2720 bytes gives 2720/1360
-            // = 2, minus 1 = 1, for packets 0 and 1. It is truncated to ushort when sent, and an
-            // empty file underflows here.
-            if ((mTotalSize % ccDefaultPacketSize) == 0) mTotalPacketCount--;
+            // = 2, minus 1 = 1, for packets 0 and 1. It is truncated to ushort when sent; an
+            // empty file keeps 0, for its one empty packet.
+            if ((mTotalSize % ccDefaultPacketSize) == 0 && mTotalPacketCount > 0) mTotalPacketCount--;
 
             ////////////////////
             lock (mLockDataAccess)
@@ -186,6 +189,7 @@ namespace mcast
             }
             if (mSendSocket != null)
                 mSendSocket.Close();
+            mFileStream.Close();
         }
 
         public UInt32 STAT_FileCompleted
@@ -336,7 +340,7 @@ namespace mcast
                 }
 
                 ////////Замер скорости/////////
-                MeasureCurrTime = DateTime.Now; 
+                MeasureCurrTime = DateTime.UtcNow; 
                           
                 MeasureElement = null;
                 // Drops samples older than the one-second window but always keeps at least ten;

@@ -98,6 +98,8 @@ namespace mcast.Tests
                 while (client.Available > 0)
                     client.Receive(ref from);
                 Assert.False(client.Client.Poll(1000000, SelectMode.SelectRead));
+                // The file is closed too, so it can be opened for sole use.
+                new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
             }
             File.Delete(file);
         }
