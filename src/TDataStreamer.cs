@@ -153,10 +153,10 @@ namespace mcast
                 mFileStream.Close();
                 throw new Exception("File size if too big");
             }
-            mTotalSize = Convert.ToUInt32((uint)mFi.Length);
+            mTotalSize = (uint)mFi.Length;
 
             //Расчитаем колилчество пакетов для передачи файла  
-            mTotalPacketCount = Convert.ToUInt32(mTotalSize / ccDefaultPacketSize);
+            mTotalPacketCount = mTotalSize / ccDefaultPacketSize;
             // The counter is the index of the last packet, not a count: 2720 bytes gives 2720/1360
             // = 2, minus 1 = 1, for packets 0 and 1. It is truncated to ushort when sent; an
             // empty file keeps 0, for its one empty packet.
@@ -389,7 +389,7 @@ namespace mcast
                 {
                     //Конвертация дочитанного файла в Payload для UDP пакета
                     byte[] buff = new byte[ccDefaultPacketSize];
-                    actailRead = mFileStream.Read(buff, 0, Convert.ToInt32(ccDefaultPacketSize));
+                    actailRead = mFileStream.Read(buff, 0, ccDefaultPacketSize);
                     // A short read marks the final chunk: it ends the burst, and the pass resets on
                     // the next step.
                     if (actailRead != ccDefaultPacketSize)

@@ -38,9 +38,9 @@ namespace mcast
 
 
             //версия PDU
-            outStream.WriteByte((byte)1);
+            outStream.WriteByte(1);
             //тип PDU
-            outStream.WriteByte((byte)16);
+            outStream.WriteByte(16);
             //номер трансфера(сквозной номер файла)
             outStream.WriteByte(System.Convert.ToByte((mSerialNum >> 8) & 0xFF));
             // Serial number is written high byte first.
@@ -53,9 +53,9 @@ namespace mcast
             outStream.WriteByte(System.Convert.ToByte(mTotalPacketCount & 0xFF));
             //смещение
             
-            bWr.Write((UInt32)IPAddress.HostToNetworkOrder((Int32)(Convert.ToInt32(mCurrOffset))));
+            bWr.Write(IPAddress.HostToNetworkOrder(Convert.ToInt32(mCurrOffset)));
             //суммарный размер файла
-            bWr.Write((UInt32)IPAddress.HostToNetworkOrder((Int32)(Convert.ToInt32(mTotalSize))));
+            bWr.Write(IPAddress.HostToNetworkOrder(Convert.ToInt32(mTotalSize)));
             //слеудют данные размером mDataBuff.Count();
             bWr.Write(mDataBuff);
             return outStream.ToArray();
