@@ -305,8 +305,8 @@ namespace mcast
         {
             Queue<TMeasureElement> Measure = new Queue<TMeasureElement>();
             TMeasureElement MeasureElement = null;
-            // Zero span; it is only read after MeasureElement is set.
-            TimeSpan MeasureTime = DateTime.Now - DateTime.Now;        
+            // Only read after MeasureElement is set.
+            TimeSpan MeasureTime = TimeSpan.Zero;
             DateTime MeasureCurrTime;
             int actailRead;
             
